@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -73,10 +74,11 @@ internal sealed class StartWindow : Form {
         info.RedirectStandardOutput = true;
         info.RedirectStandardError = true;
         using (Process x = Process.Start(info)) {
-            // Stdout is read to the end before stderr; a child that fills the stderr pipe first
-            // can block both sides.
+            // Stderr is read on its own task while stdout is read here, so a child that fills
+            // either pipe cannot block the other.
+            Task<string> stderr = x.StandardError.ReadToEndAsync();
             string output = x.StandardOutput.ReadToEnd();
-            string error = x.StandardError.ReadToEnd();
+            string error = stderr.Result;
             x.WaitForExit();
             report[label + "_ms"] = w.ElapsedMilliseconds;
             // Any nonzero exit is reported as a verification failure, whatever the tool was asked
@@ -217,10 +219,11 @@ internal sealed class StartWindow : Form {
                 Directory.CreateDirectory(profile);
                 if (!File.Exists(Path.Combine(profile, "config.otml")))
                     File.WriteAllText(Path.Combine(profile, "config.otml"), "autologin: false\nstaylogged: false\nrememberPassword: false\nautoReconnect: false\n");
-                string manifest = File.ReadAllText(Path.Combine(active, ".release.manifest"));
-                // The manifest is read first and then hashed from disk. The text only holds if the
-                // file did not change between the two reads.
-                if (Hash(Path.Combine(active, ".release.manifest")) != match.Groups[2].Value) throw new IOException("Active manifest changed.");
+                byte[] manifestBytes = File.ReadAllBytes(Path.Combine(active, ".release.manifest"));
+                // The manifest is read once; the hash and the component check below see the same
+                // bytes.
+                if (SeedInstaller.Hash(manifestBytes) != match.Groups[2].Value) throw new IOException("Active manifest changed.");
+                string manifest = Encoding.UTF8.GetString(manifestBytes);
                 string renderer = @"modules/client_renderer/otclient_dx.exe";
                 foreach (string required in new string[] { renderer, @"modules/client_transport/Dalrorel.Transport.exe" })
                     if (!Regex.IsMatch(manifest, @"(?m)^file\t[0-9]+\t[0-9a-f]{64}\t" + Regex.Escape(required) + @"$")) throw new IOException("Missing signed component.");

@@ -18,7 +18,7 @@ static class SeedInstaller {
         return new Receipt { Version = version, Digest = m.Groups[2].Value };
     }
 
-    private static string Hash(byte[] bytes) {
+    internal static string Hash(byte[] bytes) {
         using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
     }
 
