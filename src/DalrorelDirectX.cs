@@ -249,7 +249,7 @@ internal sealed class StartWindow : Form {
                                 stream.Position = phaseOffset;
                                 using (StreamReader reader = new StreamReader(stream)) {
                                     phaseText.Append(reader.ReadToEnd());
-                                    phaseOffset = stream.Length;
+                                    phaseOffset = stream.Position;
                                 }
                             }
                         } catch (IOException) { }
@@ -278,7 +278,7 @@ internal sealed class StartWindow : Form {
             catch (Exception exception) {
                 report["status"] = "FAILED";
                 report["error"] = exception.Message;
-                Invoke(new Action(delegate { MessageBox.Show(this, exception.Message, "Dalrorel - startup error", MessageBoxButtons.OK, MessageBoxIcon.Error); }));
+                if (!IsDisposed) Invoke(new Action(delegate { MessageBox.Show(this, exception.Message, "Dalrorel - startup error", MessageBoxButtons.OK, MessageBoxIcon.Error); }));
             }
             finally {
                 if (lockTaken) bootstrap.ReleaseMutex();
