@@ -58,7 +58,7 @@ internal sealed class StartWindow : Form {
     /// Rejects a quote or a trailing backslash because either would break out of the surrounding
     /// quotes under Windows argument parsing and shift or merge arguments.
     /// </summary>
-    private string Q(string x) {
+    private string Quote(string x) {
         if (x.Contains("\"") || x.EndsWith(@"\")) throw new IOException("Invalid path");
         return "\"" + x + "\"";
     }
@@ -66,7 +66,7 @@ internal sealed class StartWindow : Form {
     private string Tool(string label, params string[] args) {
         Stopwatch w = Stopwatch.StartNew();
         string[] quoted = new string[args.Length];
-        for (int i = 0; i < args.Length; i++) quoted[i] = Q(args[i]);
+        for (int i = 0; i < args.Length; i++) quoted[i] = Quote(args[i]);
         ProcessStartInfo info = new ProcessStartInfo(Path.Combine(app, "Dalrorel.Update.exe"), string.Join(" ", quoted));
         info.UseShellExecute = false;
         info.CreateNoWindow = true;
@@ -227,7 +227,7 @@ internal sealed class StartWindow : Form {
                 string renderer = @"modules/client_renderer/otclient_dx.exe";
                 foreach (string required in new string[] { renderer, @"modules/client_transport/Dalrorel.Transport.exe" })
                     if (!Regex.IsMatch(manifest, @"(?m)^file\t[0-9]+\t[0-9a-f]{64}\t" + Regex.Escape(required) + @"$")) throw new IOException("Missing signed component.");
-                ProcessStartInfo launch = new ProcessStartInfo(Path.Combine(active, "modules/client_transport/Dalrorel.Transport.exe"), Q(Renderer) + " " + Q(profile));
+                ProcessStartInfo launch = new ProcessStartInfo(Path.Combine(active, "modules/client_transport/Dalrorel.Transport.exe"), Quote(Renderer) + " " + Quote(profile));
                 launch.UseShellExecute = false;
                 launch.CreateNoWindow = true;
                 launch.WorkingDirectory = active;
