@@ -209,7 +209,7 @@ internal sealed class StartWindow : Form {
                     CheckDirectory(refreshRoot);
                     // Unix seconds, compared against the manifest's expires field.
                     long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-                    installed = SeedInstaller.Install(root, seed, SeedVersion, SeedDigest, refreshRoot, now, delegate(string label, string[] args) { return Tool(label, args); }, Note);
+                    installed = SeedInstaller.Install(root, seed, SeedVersion, SeedDigest, refreshRoot, now, Tool, Note);
                     match = Regex.Match(installed, @"^OK release=([0-9]+) manifest=([0-9a-f]{64})$");
                 }
                 if (!match.Success || int.Parse(match.Groups[1].Value) < SeedVersion) throw new IOException("The current client could not be verified. Please try again.");
