@@ -224,8 +224,7 @@ internal sealed class StartWindow : Form {
                 // bytes.
                 if (SeedInstaller.Hash(manifestBytes) != match.Groups[2].Value) throw new IOException("Active manifest changed.");
                 string manifest = Encoding.UTF8.GetString(manifestBytes);
-                string renderer = @"modules/client_renderer/otclient_dx.exe";
-                foreach (string required in new string[] { renderer, @"modules/client_transport/Dalrorel.Transport.exe" })
+                foreach (string required in new string[] { @"modules/client_renderer/otclient_dx.exe", @"modules/client_transport/Dalrorel.Transport.exe" })
                     if (!Regex.IsMatch(manifest, @"(?m)^file\t[0-9]+\t[0-9a-f]{64}\t" + Regex.Escape(required) + @"$")) throw new IOException("Missing signed component.");
                 ProcessStartInfo launch = new ProcessStartInfo(Path.Combine(active, "modules/client_transport/Dalrorel.Transport.exe"), Quote(Renderer) + " " + Quote(profile));
                 launch.UseShellExecute = false;
